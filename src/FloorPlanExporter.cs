@@ -83,7 +83,7 @@ namespace RevLink
             // bare name, which is relative to the folder that gets zipped.
             var dwgFilename = $"floorPlan-{view.Name}.dwg";
             // The XML goes into the same temp folder as the DWG, so both end up in one archive.
-            var fpXmlFilepath = $"{tempDirectory}\\{fpXmlFilename}";
+            var fpXmlFilepath = Path.Combine(tempDirectory, fpXmlFilename);
 
             if (this.ExportView(exportPath, dwgFilename, view.Document, view.Id))
             {

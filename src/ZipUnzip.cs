@@ -131,7 +131,7 @@ namespace RevLink
         {
             // The location is passed through a Uri and unescaped so that a path containing escaped
             // characters becomes a plain file path.
-            var versionUrl = new UriBuilder(Assembly.GetExecutingAssembly().Location);
+            var versionUrl = new UriBuilder(new Uri(Assembly.GetExecutingAssembly().Location));
             string revlinkPath = Path.GetDirectoryName(Uri.UnescapeDataString(versionUrl.Path));
             string archiveExeName = string.Empty;
 
