@@ -54,7 +54,6 @@ namespace RevLink
         public List<RevlinkFamily> FamilyList { get; protected set; }
         public List<RevlinkFamilyInstance> InstanceList { get; protected set; }
         public Dictionary<string, RevlinkManufacturerInfo> ManufacturerCodeMap { get; protected set; }
-        public RevlinkCustomParameter[] CustomParameters { get; protected set; }
         public bool IsOverLimit { get; protected set; }
         public Dictionary<string, string[]> UnloadedFamilyNames { get; protected set; }
         /// <summary>
@@ -185,41 +184,6 @@ namespace RevLink
                 string fileName = (string)materialFamilyNode.Element("File");
                 MaterialFamilies.Add(fileName);
             }
-            return true;
-        }
-
-        protected bool ParseCustomParameters(XElement parentElement)
-        {
-            if(parentElement == null) { LogError("Parsing empty element for custom parameters"); return false; }
-            // CustomParameters stays null, not an empty array, when there are no parameters or
-            // when any parameter is invalid.
-            CustomParameters = null;
-            List<RevlinkCustomParameter> parameters = new List<RevlinkCustomParameter>();
-            var parameterNodes = parentElement.Elements("Parameter");
-            foreach(var paramNode in parameterNodes)
-            {
-                string key = (string)paramNode.Element("Key");
-                // A single bad key, value or type rejects the whole set of parameters and stops
-                // the layout import.
-                if(string.IsNullOrEmpty(key)) { LogError("Unable to parse key string for custom parameters"); return false; }
-                string value = (string)paramNode.Element("Value");
-                if(string.IsNullOrEmpty(value)) { LogError("Unable to parse value string for custom parameters"); return false; }
-                string typeString = (string)paramNode.Element("Type");
-                if(string.IsNullOrEmpty(typeString)) { LogError("Unable to parse type string for custom parameters"); return false; }
-
-                CustomParameterType type;
-                // The type text has to match a CustomParameterType member name, and matching is
-                // case-sensitive.
-                if(Enum.TryParse(typeString, out type) == false)
-                {
-                    LogError("Unable to parse type data for custom parameters"); return false;
-                }
-
-                var p = new RevlinkCustomParameter(type, key, value);
-                parameters.Add(p);
-            }
-
-            if(parameters.Any()) { CustomParameters = parameters.ToArray(); }
             return true;
         }
 

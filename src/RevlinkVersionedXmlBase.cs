@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Xml.Linq;
 
 namespace RevLink
@@ -9,6 +12,7 @@ namespace RevLink
 
         public System.Version FileVersion { get; protected set; }
         public FileVersionState VersionState { get; protected set; }
+        public RevlinkCustomParameter[] CustomParameters { get; protected set; }
         /// <summary>
         /// Compares only Major and Minor with ImporterVersionString; Build and Revision never
         /// affect the result. For example, with importer 2.3: 3.0 gives Incompatible, 2.5 gives
@@ -89,5 +93,39 @@ namespace RevLink
             return true;
         }
 
+        protected bool ParseCustomParameters(XElement parentElement)
+        {
+            if(parentElement == null) { LogError("Parsing empty element for custom parameters"); return false; }
+            // CustomParameters stays null, not an empty array, when there are no parameters or
+            // when any parameter is invalid.
+            CustomParameters = null;
+            List<RevlinkCustomParameter> parameters = new List<RevlinkCustomParameter>();
+            var parameterNodes = parentElement.Elements("Parameter");
+            foreach(var paramNode in parameterNodes)
+            {
+                string key = (string)paramNode.Element("Key");
+                // A single bad key, value or type rejects the whole set of parameters and stops
+                // the layout import.
+                if(string.IsNullOrEmpty(key)) { LogError("Unable to parse key string for custom parameters"); return false; }
+                string value = (string)paramNode.Element("Value");
+                if(string.IsNullOrEmpty(value)) { LogError("Unable to parse value string for custom parameters"); return false; }
+                string typeString = (string)paramNode.Element("Type");
+                if(string.IsNullOrEmpty(typeString)) { LogError("Unable to parse type string for custom parameters"); return false; }
+
+                CustomParameterType type;
+                // The type text has to match a CustomParameterType member name, and matching is
+                // case-sensitive.
+                if(Enum.TryParse(typeString, out type) == false)
+                {
+                    LogError("Unable to parse type data for custom parameters"); return false;
+                }
+
+                var p = new RevlinkCustomParameter(type, key, value);
+                parameters.Add(p);
+            }
+
+            if(parameters.Any()) { CustomParameters = parameters.ToArray(); }
+            return true;
+        }
     }
 }

@@ -99,6 +99,13 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    /// <summary>A type in a family document, with its parameter values.</summary>
+    public class FamilyType
+    {
+        internal FamilyType(string name) { Name = name; }
+        public string Name { get; }
+    }
+
     public class FamilyInstance : Element
     {
         public FamilySymbol Symbol { get; internal set; }
