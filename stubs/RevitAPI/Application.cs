@@ -6,7 +6,7 @@ using Autodesk.Revit.DB.Visual;
 
 namespace Autodesk.Revit.ApplicationServices
 {
-    public class Application
+    public partial class Application
     {
         internal Application(string familyTemplatePath) { FamilyTemplatePath = familyTemplatePath; }
         public string VersionName => "Autodesk Revit stand-in";

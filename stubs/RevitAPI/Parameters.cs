@@ -80,14 +80,14 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class Family : Element
+    public partial class Family : Element
     {
         public Category FamilyCategory { get; set; }
         public ISet<ElementId> GetFamilySymbolIds() =>
             new HashSet<ElementId>(new FilteredElementCollector(Document).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>().Where(s => s.Family == this).Select(s => s.Id));
     }
 
-    public class FamilySymbol : Element
+    public partial class FamilySymbol : Element
     {
         public Family Family { get; internal set; }
         public bool IsActive { get; private set; }
@@ -100,7 +100,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>A type in a family document, with its parameter values.</summary>
-    public class FamilyType
+    public partial class FamilyType
     {
         internal FamilyType(string name) { Name = name; }
         public string Name { get; }

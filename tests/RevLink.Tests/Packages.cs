@@ -37,12 +37,12 @@ namespace RevLink.Tests
                 new XElement("View", new XElement("Id", 312), new XElement("Name", "Level 1"), new XElement("LevelId", 311)),
                 content);
 
-        /// <summary>Writes the XML and a drawing, one layer a line, for each drawing name given.</summary>
-        public static string Write(string folder, string xmlName, XElement root, params string[] drawings)
+        /// <summary>Writes the XML (or any text) and a drawing, one layer a line, for each drawing name given.</summary>
+        public static string Write(string folder, string xmlName, object root, params string[] drawings)
         {
             foreach (var drawing in drawings) File.WriteAllLines(Path.Combine(folder, drawing), new[] { "OAK", "Outline" });
             var path = Path.Combine(folder, xmlName);
-            root.Save(path);
+            File.WriteAllText(path, root.ToString());
             return path;
         }
     }
