@@ -49,7 +49,8 @@ namespace RevLink
 
         /// <summary>
         /// Makes a family document with a type for each family type: the type's drawing, shown in
-        /// that type only, its parameters, the exported-from mark and the custom parameters.
+        /// that type only, its parameters, the exported-from mark and the custom parameters (as
+        /// instance parameters when isInstanceParameter is true).
         /// Returns null when the document can't be made.
         /// </summary>
         protected Document CreateFamilyDocument(UIApplication uiApp, RevlinkFamily family, Category defaultCategory,
@@ -69,7 +70,8 @@ namespace RevLink
 
                     FamilyManager manager = familyDoc.FamilyManager;
                     var textParameters = new Dictionary<FamilyParameter, string>();
-                    textParameters.Add(manager.AddParameter(FamilyUtilities.ExportedFromParameterName, GroupTypeId.IdentityData, SpecTypeId.String.Text, isInstanceParameter),
+                    // The mark is a type parameter, which FamilyUtilities.HasExportedFromParameter finds on the symbol.
+                    textParameters.Add(manager.AddParameter(FamilyUtilities.ExportedFromParameterName, GroupTypeId.IdentityData, SpecTypeId.String.Text, false),
                                        FamilyUtilities.ExportedFromParameterValue);
                     foreach (var customParameter in customParameters ?? new RevlinkCustomParameter[0])
                     {
