@@ -25,7 +25,7 @@ namespace Autodesk.Revit.Attributes
     public class TransactionAttribute : System.Attribute
     {
         public TransactionAttribute(TransactionMode mode) { Mode = mode; }
-        public TransactionMode Mode { get; }
+        internal TransactionMode Mode { get; }
     }
 }
 

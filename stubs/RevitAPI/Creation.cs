@@ -21,7 +21,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly XYZ[] ends;
         internal Curve(XYZ start, XYZ end) { ends = new[] { start, end }; }
-        public XYZ GetEndPoint(int index) => ends[index];
+        internal XYZ GetEndPoint(int index) => ends[index];
     }
 
     public class Line : Curve

@@ -11,7 +11,7 @@ namespace Autodesk.Revit.DB
 {
     public class ElementId : IEquatable<ElementId>
     {
-        public static readonly ElementId InvalidElementId = new ElementId(-1L);
+        internal static readonly ElementId InvalidElementId = new ElementId(-1L);
         public ElementId(long value) { Value = value; }
         public long Value { get; }
         public bool Equals(ElementId other) => other is not null && other.Value == Value;
@@ -24,7 +24,7 @@ namespace Autodesk.Revit.DB
 
     public class XYZ
     {
-        public static readonly XYZ Zero = new XYZ(0, 0, 0);
+        internal static readonly XYZ Zero = new XYZ(0, 0, 0);
         public static readonly XYZ BasisZ = new XYZ(0, 0, 1);
         public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
         public double X { get; }
@@ -36,9 +36,9 @@ namespace Autodesk.Revit.DB
 
     public class Transform
     {
-        public static Transform Identity => new Transform { Origin = XYZ.Zero };
+        internal static Transform Identity => new Transform { Origin = XYZ.Zero };
         public static Transform CreateTranslation(XYZ offset) => new Transform { Origin = offset };
-        public XYZ Origin { get; set; }
+        internal XYZ Origin { get; set; }
         public XYZ OfPoint(XYZ point) => point + Origin;
     }
 
@@ -78,7 +78,7 @@ namespace Autodesk.Revit.DB
         public bool HasMaterialQuantities { get; }
         public bool IsReadOnly { get; }
         public bool IsCuttable { get; }
-        public Category Parent { get; internal set; }
+        internal Category Parent { get; set; }
         public Material Material { get; set; }
         internal List<Category> SubCategories { get; } = new List<Category>();
     }
@@ -167,7 +167,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly Document document;
         public Transaction(Document document, string name) { this.document = document; }
-        public TransactionStatus Status { get; private set; }
+        private TransactionStatus Status { get; set; }
         public TransactionStatus Start()
         {
             if (document.IsModifiable) throw new Exceptions.InvalidOperationException("A transaction is already open.");

@@ -8,7 +8,7 @@ namespace Autodesk.Revit.DB
     public class ForgeTypeId
     {
         internal ForgeTypeId(string typeId, StorageType storageType) { TypeId = typeId; StorageType = storageType; }
-        public string TypeId { get; }
+        internal string TypeId { get; }
         internal StorageType StorageType { get; }
         public override bool Equals(object obj) => obj is ForgeTypeId other && other.TypeId == TypeId;
         public override int GetHashCode() => TypeId.GetHashCode();
@@ -28,7 +28,7 @@ namespace Autodesk.Revit.DB
         public static class String { public static ForgeTypeId Text { get; } = new ForgeTypeId("autodesk.spec:spec.string", StorageType.String); }
     }
 
-    public enum StorageType { None, Integer, Double, String, ElementId }
+    internal enum StorageType { None, Integer, Double, String, ElementId }
 
     public enum BuiltInParameter
     {
@@ -42,12 +42,12 @@ namespace Autodesk.Revit.DB
         IS_VISIBLE_PARAM,
     }
 
-    public class Definition
+    internal class Definition
     {
         private readonly ForgeTypeId spec;
         internal Definition(string name, ForgeTypeId spec) { Name = name; this.spec = spec; }
         public string Name { get; }
-        public ForgeTypeId GetDataType() => spec;
+        internal ForgeTypeId GetDataType() => spec;
     }
 
     /// <summary>A typed value on an element; setting it needs an open transaction.</summary>
@@ -55,9 +55,8 @@ namespace Autodesk.Revit.DB
     {
         internal Parameter(Element element, Definition definition, object value) { Element = element; Definition = definition; Value = value; }
         public Element Element { get; }
-        public Definition Definition { get; }
-        public StorageType StorageType => Definition.GetDataType().StorageType;
-        public bool IsReadOnly => false;
+        internal Definition Definition { get; }
+        internal StorageType StorageType => Definition.GetDataType().StorageType;
         internal BuiltInParameter? BuiltIn { get; set; }
         internal object Value { get; set; }
 

@@ -34,7 +34,7 @@ namespace Autodesk.Revit.UI
 
     public class UIDocument
     {
-        public UIDocument(Document document) { Document = document; }
+        internal UIDocument(Document document) { Document = document; }
         public Document Document { get; }
         public View ActiveView { get; internal set; }
         public Selection.Selection Selection { get; } = new Selection.Selection();
@@ -92,7 +92,7 @@ namespace Autodesk.Revit.UI
             AssemblyName = assemblyName;
             ClassName = className;
         }
-        public string AssemblyName { get; }
+        internal string AssemblyName { get; }
         public string ClassName { get; }
     }
 
@@ -107,7 +107,7 @@ namespace Autodesk.Revit.UI
     public class PushButton : RibbonItem
     {
         internal PushButton(PushButtonData data) : base(data) { AssemblyName = data.AssemblyName; ClassName = data.ClassName; }
-        public string AssemblyName { get; }
+        internal string AssemblyName { get; }
         public string ClassName { get; }
         public ImageSource LargeImage { get; set; }
     }
@@ -134,7 +134,7 @@ namespace Autodesk.Revit.UI.Selection
     public class Selection
     {
         private ICollection<ElementId> ids = new List<ElementId>();
-        public ICollection<ElementId> GetElementIds() => ids;
+        internal ICollection<ElementId> GetElementIds() => ids;
         public void SetElementIds(ICollection<ElementId> elementIds) { ids = new List<ElementId>(elementIds); }
     }
 }

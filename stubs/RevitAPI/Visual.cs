@@ -161,8 +161,6 @@ namespace Autodesk.Revit.DB.Visual
             values = new[] { color.Red / 255.0, color.Green / 255.0, color.Blue / 255.0, 1 };
         }
 
-        public Color GetValueAsColor() => new Color((byte)Math.Round(values[0] * 255), (byte)Math.Round(values[1] * 255), (byte)Math.Round(values[2] * 255));
-
         internal override AssetProperty Copy(bool editable)
         {
             var copy = (AssetPropertyDoubleArray4d)base.Copy(editable);
