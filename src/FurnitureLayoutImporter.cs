@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -178,7 +179,7 @@ namespace RevLink
         private void LoadMaterialFamilies(Document doc)
         {
             string packageFolder = Path.GetDirectoryName(currentFilePath);
-            foreach (var fileName in (Layout.MaterialFamilies ?? new System.Collections.Generic.List<string>()).Where(f => !string.IsNullOrEmpty(f)))
+            foreach (var fileName in (Layout.MaterialFamilies ?? new List<string>()).Where(f => !string.IsNullOrEmpty(f)))
             {
                 Family family;
                 if (!doc.LoadFamily(Path.Combine(packageFolder, fileName), new OverrideFamilyCreateOption(), out family))
@@ -194,8 +195,11 @@ namespace RevLink
             string familyUrl = instance.ParentType?.UrlText;
 
             Family family = new FilteredElementCollector(doc).OfClass(typeof(Family)).Cast<Family>().FirstOrDefault(f => f.Name == native.FamilyName);
-            native.ImportStatus = NativeImportState.FamilyExists;
-            if (family == null)
+            if (family != null)
+            {
+                native.ImportStatus = NativeImportState.FamilyExists;
+            }
+            else
             {
                 string familyPath = Path.Combine(nativeFolder, native.FamilyName + ".rfa");
                 if (!File.Exists(familyPath))

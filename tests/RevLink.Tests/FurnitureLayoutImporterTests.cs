@@ -146,7 +146,8 @@ namespace RevLink.Tests
             Assert.Contains("Missing Family Type:" + Environment.NewLine + "- Family: Acme Desk - Type: No Such Type (Acme)", importer.GetErrorReport());
             // The instances whose family or type can't be had come from the generated family.
             Assert.Equal(2, ImportedInstances().Count(i => i.Symbol.Family.Name == "Desk"));
-            Assert.Equal(NativeImportState.MissingMaterials, importer.Layout.InstanceList[2].NativeType.ImportStatus);
+            Assert.Equal(new[] { NativeImportState.Unloaded, NativeImportState.Unloaded, NativeImportState.MissingMaterials },
+                importer.Layout.InstanceList.Select(i => i.NativeType.ImportStatus));
         }
     }
 }
