@@ -22,16 +22,9 @@ namespace RevLink
             Height = 420;
             StartPosition = FormStartPosition.CenterScreen;
 
-            var okButton = new Button { Text = "OK", DialogResult = DialogResult.OK };
-            var cancelButton = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel };
-            var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, Height = 36 };
-            buttons.Controls.Add(cancelButton);
-            buttons.Controls.Add(okButton);
             Controls.Add(floorList);
             Controls.Add(new Label { Text = "Choose the floor to export:", Dock = DockStyle.Top });
-            Controls.Add(buttons);
-            AcceptButton = okButton;
-            CancelButton = cancelButton;
+            var okButton = DialogButtons.AddOkCancel(this);
 
             okButton.Click += (sender, e) => SelectedFloor = floorList.SelectedItem as View;
         }

@@ -28,12 +28,6 @@ namespace RevLink
             Height = 460;
             StartPosition = FormStartPosition.CenterScreen;
 
-            var okButton = new Button { Text = "OK", DialogResult = DialogResult.OK };
-            var cancelButton = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel };
-            var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, Height = 36 };
-            buttons.Controls.Add(cancelButton);
-            buttons.Controls.Add(okButton);
-
             // Docked controls are laid out from the last added, so the rows are added bottom up.
             Controls.Add(floorList);
             Controls.Add(new Label { Text = "Floor:", Dock = DockStyle.Top });
@@ -41,9 +35,7 @@ namespace RevLink
             Controls.Add(new Label { Text = "Project:", Dock = DockStyle.Top });
             Controls.Add(layoutLabel);
             Controls.Add(removeAllBox);
-            Controls.Add(buttons);
-            AcceptButton = okButton;
-            CancelButton = cancelButton;
+            var okButton = DialogButtons.AddOkCancel(this);
 
             documentList.SelectedIndexChanged += (sender, e) => ListFloors(documentList.SelectedItem as Document, null);
             okButton.Click += (sender, e) =>

@@ -25,20 +25,12 @@ namespace RevLink
             locationRow.Controls.Add(familyLocation);
             locationRow.Controls.Add(browseButton);
 
-            var okButton = new Button { Text = "OK", DialogResult = DialogResult.OK };
-            var cancelButton = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel };
-            var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, Height = 36 };
-            buttons.Controls.Add(cancelButton);
-            buttons.Controls.Add(okButton);
-
             // Docked controls are laid out from the last added, so the rows are added bottom up.
             Controls.Add(locationRow);
             Controls.Add(new Label { Text = "Customised family location:", Dock = DockStyle.Top });
             Controls.Add(categoryList);
             Controls.Add(new Label { Text = "Default category of imported families:", Dock = DockStyle.Top });
-            Controls.Add(buttons);
-            AcceptButton = okButton;
-            CancelButton = cancelButton;
+            var okButton = DialogButtons.AddOkCancel(this);
 
             browseButton.Click += (sender, e) =>
             {
