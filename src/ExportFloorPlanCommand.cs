@@ -68,6 +68,10 @@ namespace RevLink
                     retValue = Result.Succeeded;
                 }
             }
+            else
+            {
+                return Result.Cancelled;
+            }
 
             return retValue;
         }

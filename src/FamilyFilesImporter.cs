@@ -81,11 +81,11 @@ namespace RevLink
                                    bool replaceAllFiles = false)
         {
             // Export runs before the load and may rename families to "Name N". The load below
-            // therefore resolves paths from the renamed names. The load runs even when the export
-            // returned false.
+            // therefore resolves paths from the renamed names. The load runs only when the export
+            // succeeded.
             var exportResult = this.ExportFamilies(uiApp, this.FamilyFiles.FamilyList, defaultCategory,
                                                    this.FamilyFiles.CustomParameters, replaceAllFiles);
-            var importResult = this.ImportFamiliesIntoDoc(uiApp.ActiveUIDocument.Document, this.FamilyFiles.FamilyList, replaceAllFiles);
+            var importResult = exportResult && this.ImportFamiliesIntoDoc(uiApp.ActiveUIDocument.Document, this.FamilyFiles.FamilyList, replaceAllFiles);
             return (exportResult && importResult);
         }
 

@@ -102,6 +102,12 @@ namespace RevLink
                     Log(string.Format("Export {0} is successful", fpXmlFilepath));
                 }
             }
+            else
+            {
+                LogError($"Unable to export view {view.Name}");
+                Directory.Delete(tempDirectory, true);
+                return false;
+            }
 
             var isZipped = ZipUnzip.Zip(tempDirectory, targetFilePath);
 
@@ -195,7 +201,6 @@ namespace RevLink
             try
             {
                 isExported = doc.Export(exportdir, exportfile, views, dwgExportOption);
-                isExported = true;
             }
             catch (Autodesk.Revit.Exceptions.ArgumentException e)
             {

@@ -274,6 +274,9 @@ namespace RevLink
                 importOptions.RemoveAllInstances = dlg.RemoveAllInstances;
 
                 string categoryName = RevlinkSettings.DefaultCategoryName;
+                // Without a document there is no category to look up, and the import fails.
+                if (importOptions.ImportDoc == null)
+                    return Autodesk.Revit.UI.Result.Failed;
 
                 // Uses the category named in the settings when the document has it, and otherwise
                 // falls back to the built-in Furniture category.

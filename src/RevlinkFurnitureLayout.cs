@@ -243,8 +243,9 @@ namespace RevLink
             if(manufacturerParentElement != null) { ParseManufacturerInfo(manufacturerParentElement); }
 
             UnloadedFamilyNames = new Dictionary<string, string[]>();
-            // InstanceList is not cleared here. A second import on the same object adds to the
-            // instances already there.
+            // Both lists are cleared, so a second import on the same object keeps nothing of the
+            // first.
+            InstanceList.Clear();
             FamilyList.Clear();
             var familyNodes = element.Elements("Family");
             var familyNameMap = new Dictionary<string, uint>();
@@ -260,12 +261,18 @@ namespace RevLink
 
                     uint familyInstCount = 0;
                     // Renames repeated family names so each one is unique. The first "Table" keeps
-                    // its name, and later ones become "Table 2", "Table 3" and so on.
+                    // its name, and later ones become "Table 2", "Table 3" and so on, passing over
+                    // names that are already taken, such as another family's own "Table 2".
                     if(familyNameMap.TryGetValue(family.Name, out familyInstCount))
                     {
-                        familyInstCount += 1;
-                        var familyName = string.Format("{0} {1}", family.Name, familyInstCount);
+                        var familyName = family.Name;
+                        while(familyNameMap.ContainsKey(familyName))
+                        {
+                            familyInstCount += 1;
+                            familyName = string.Format("{0} {1}", family.Name, familyInstCount);
+                        }
                         familyNameMap[family.Name] = familyInstCount;
+                        familyNameMap.Add(familyName, 1);
                         family.Name = familyName;
                     }
                     else
@@ -278,8 +285,6 @@ namespace RevLink
                     // with no types at all is listed with null.
                     if(family.UnloadedTypeNames.Length > 0)
                     {
-                        // Dictionary.Add throws if a name is already a key. The renaming above
-                        // only guards against repeats of the raw family name.
                         UnloadedFamilyNames.Add(family.Name, family.UnloadedTypeNames);
                     }
                     else if(family.FamilyTypes.Count == 0)

@@ -84,9 +84,9 @@ namespace RevLink
         
         public RevlinkMaterialProperty GetProperty(string target)
         {
-            // An unknown key throws KeyNotFoundException. SetProperty's null check never sees a
-            // missing key.
-            return properties[target];
+            // An unknown key gives null, which SetProperty reports as not found.
+            properties.TryGetValue(target, out var matProperty);
+            return matProperty;
         }
 
         public bool SetProperty(string target, object value)
@@ -140,8 +140,9 @@ namespace RevLink
             SetProperty("keyword", code);
             material.UseRenderAppearanceForShading = false;
             // The shading colour comes from the diffuse property. If that property is unset or is
-            // not a Color, the value passed is null.
-            material.Color = GetProperty("generic_diffuse").value as Color;
+            // not a Color, the material keeps the duplicated colour.
+            var color = GetProperty("generic_diffuse").value as Color;
+            if (color != null) material.Color = color;
         }
 
         protected bool CreateMaterialByDuplicating(Document doc)
@@ -199,7 +200,8 @@ namespace RevLink
                 AssetProperties properties = editScope.Start(renderAppearance.Id);
                 AssetPropertyDoubleArray4d adp = properties.FindByName("generic_diffuse") as AssetPropertyDoubleArray4d;
                 
-                if (adp != null)
+                // Without a colour the duplicated asset keeps its own.
+                if (adp != null && color != null)
                 {
                     adp.SetValueAsColor(color);
                 }
@@ -257,6 +259,7 @@ namespace RevLink
                 var matProperty = kv.Value;
                 if(matProperty.parentKey != null)
                 {
+                    parentAsset = null;
                     p = asset.FindByName(matProperty.parentKey);
                     if(p != null)
                     {
@@ -269,8 +272,8 @@ namespace RevLink
 
                     }
 
-                    // parentAsset is not reset for each entry. If the parent lookup fails, the
-                    // connected asset from an earlier parent is searched instead.
+                    // parentAsset is reset for each entry, so a parent that is missing leaves p
+                    // null and the entry unwritten.
                     if(parentAsset != null)
                     {
                         p = parentAsset.FindByName(matProperty.key);

@@ -112,8 +112,8 @@ namespace RevLink
             }
             if(!retVal)
             {
-                // value.ToString() throws when value is null, and ap.Name throws when ap is null.
-                Log(string.Format("Invalid property. Asset name: {0}, Value: {1}", ap.Name, value.ToString()));
+                // A null value or ap is logged as an empty text.
+                Log(string.Format("Invalid property. Asset name: {0}, Value: {1}", ap?.Name, value));
             }
             return retVal;
         }

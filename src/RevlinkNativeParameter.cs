@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Xml.Linq;
 using Autodesk.Revit.DB;
 
@@ -52,10 +53,9 @@ namespace RevLink
                     {
                         ParameterType = SpecTypeId.Length;
                         double pipeDimensionLength = 0.0;
-                        // Parsed with the current culture, unlike the family data, which uses
-                        // GetCulture(). A value that fails to parse leaves value null while the
-                        // method still returns true.
-                        if (double.TryParse(strValue, out pipeDimensionLength))
+                        // Parsed with the invariant culture, as the family data is. A value that
+                        // fails to parse leaves value null while the method still returns true.
+                        if (double.TryParse(strValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out pipeDimensionLength))
                         {
                             value = pipeDimensionLength;
                         }

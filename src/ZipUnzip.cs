@@ -8,12 +8,12 @@ namespace RevLink
     public static class ZipUnzip
     {
         /// <summary>
-        /// Deletes the source directory once 7-Zip has run, even if the exit code was nonzero, so
-        /// the source is gone after any run that gets that far.
+        /// Deletes the source directory only once 7-Zip has made the archive; a nonzero exit code
+        /// leaves the source in place.
         /// </summary>
         public static bool Zip(string source, string target)
         {
-            var process = new System.Diagnostics.Process();
+            using var process = new System.Diagnostics.Process();
             try
             {
                 if (File.Exists(target))
@@ -34,7 +34,8 @@ namespace RevLink
                 }
 
                 // An exception thrown before this point leaves the source directory in place.
-                Directory.Delete(source, true);
+                if (process.ExitCode == 0)
+                    Directory.Delete(source, true);
 
                 return (process.ExitCode == 0);
             }
@@ -48,7 +49,7 @@ namespace RevLink
 
         public static bool Unzip(string source, string tempFolder)
         {
-            var process = new System.Diagnostics.Process();
+            using var process = new System.Diagnostics.Process();
             try
             {
                 process.StartInfo.UseShellExecute = false;

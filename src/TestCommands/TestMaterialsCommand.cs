@@ -91,11 +91,11 @@ namespace RevLink.TestCommands {
 
         protected void AddByDuplicating(ExternalCommandData commandData, Document doc, Stopwatch sw) {
             FilteredElementCollector collector = new FilteredElementCollector(doc);
-            // Uses whichever material the collector yields first as the template, so the source
-            // material depends on the document.
-            Material srmat = collector.WherePasses(new ElementClassFilter(typeof(Material))).Cast<Material>().FirstOrDefault<Material>();
+            // Uses the first material that the collector yields with an appearance asset as the
+            // template, so the source material depends on the document.
+            Material srmat = collector.WherePasses(new ElementClassFilter(typeof(Material))).Cast<Material>().FirstOrDefault<Material>(m => doc.GetElement(m.AppearanceAssetId) is AppearanceAssetElement);
             // srmat is dereferenced here and in DumpMaterialFields before the null check below, so
-            // a document with no materials throws and the whole transaction rolls back.
+            // a document with no such material throws and the whole transaction rolls back.
             Log(srmat.Name);
             DumpMaterialFields(srmat);
             string[] materialIds = { "samplematerial1" };
@@ -105,10 +105,11 @@ namespace RevLink.TestCommands {
 
                     string numbers = (new Random()).Next().ToString();
                     string name = "ABC_TMP " + numbers;
-                    // The random name is discarded; every run uses the fixed sample name, so a
-                    // second run in the same document asks Duplicate for a name that already
-                    // exists.
+                    // Every run uses the fixed sample name while the document doesn't hold it yet;
+                    // a later run adds the random number to it.
                     name = sampleProperties["materialRoot.name"].Item2.ToString();  // overriding name here.
+                    if (!Material.IsNameUnique(doc, name))
+                        name += " " + numbers;
 
                     // The copy gets its own appearance asset, so editing it leaves the source
                     // material's appearance untouched.
@@ -266,11 +267,11 @@ namespace RevLink.TestCommands {
                     if (toks[0].StartsWith("materialRoot"))
                         // THE 'materialRoot.xyz' properties are only there to make sure we are cycling through the material (not the bitmap!) properties
                         continue;
-                    // Throws if the asset has no property named after the channel, because ap is
-                    // then null and GetSingleConnectedAsset is called on it.
+                    // An asset with no property named after the channel leaves ap null, and the
+                    // entry is skipped below.
                     ap = asset.FindByName(toks[0]);
-                    connectedUnifiedBitmap = ap.GetSingleConnectedAsset();
-                    if (connectedUnifiedBitmap == null) {
+                    connectedUnifiedBitmap = ap?.GetSingleConnectedAsset();
+                    if (ap != null && connectedUnifiedBitmap == null) {
                         // if the bitmap for that channel/element/asset is missing ... ADD it.
                         ap.AddConnectedAsset("UnifiedBitmap");
 

@@ -11,7 +11,7 @@ namespace Autodesk.Revit.DB
 {
     public class ElementId : IEquatable<ElementId>
     {
-        internal static readonly ElementId InvalidElementId = new ElementId(-1L);
+        public static readonly ElementId InvalidElementId = new ElementId(-1L);
         public ElementId(long value) { Value = value; }
         public long Value { get; }
         public bool Equals(ElementId other) => other is not null && other.Value == Value;

@@ -19,12 +19,15 @@ namespace Autodesk.Revit.DB
             return Add(Document, copy);
         }
 
+        public static bool IsNameUnique(Document document, string name) =>
+            !new FilteredElementCollector(document).OfClass(typeof(Material)).Any(m => m.Name == name);
+
         public static ElementId Create(Document document, string name) => Add(document, new Material { Name = name, Color = new Color(128, 128, 128) }).Id;
 
         private static Material Add(Document document, Material material)
         {
             document.RequireTransaction();
-            if (new FilteredElementCollector(document).OfClass(typeof(Material)).Any(m => m.Name == material.Name))
+            if (!IsNameUnique(document, material.Name))
                 throw new Exceptions.ArgumentException($"The name {material.Name} is already in use.");
             return document.AddElement(material);
         }

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Xml.Linq;
 using Autodesk.Revit;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Visual;
 using Autodesk.Revit.UI;
 using Xunit;
 using static RevLink.Tests.Packages;
@@ -73,6 +74,9 @@ namespace RevLink.Tests
             Assert.Equal((1, 0), (symbols[0].LookupParameter("Show 160x80").AsInteger(), symbols[0].LookupParameter("Show 180x80").AsInteger()));
             var oak = new FilteredElementCollector(project).OfClass(typeof(Material)).Cast<Material>().Single(m => m.Name == "OAK");
             Assert.Equal((181, 140, 90), (oak.Color.Red, oak.Color.Green, oak.Color.Blue));
+            // A material property without a value is refused, not written.
+            var description = new FilteredElementCollector(project).OfClass(typeof(AppearanceAssetElement)).Cast<AppearanceAssetElement>().First().GetRenderingAsset().FindByName("description");
+            Assert.False(new RevlinkMaterialProperty("description", null, typeof(AssetPropertyString)).SetAssetProperty(description));
 
             // Without replacing, a clashing name takes the next number; replacing leaves no backups.
             Assert.True(importer.Export(uiApp, null, false));

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -20,15 +21,20 @@ namespace RevLink.Tests
                 new XElement("Manufacturers", new XElement("Manufacturer", new XElement("Code", "ACME"), new XElement("Title", "Acme"), new XElement("Description", "Acme desks"))),
                 Family("Table", Type("Round", "table.dwg", Instance(1, 2, 0))),
                 Family("Table", Type("Square", "table.dwg")),
+                Family("Table 2", Type("Oval", "table.dwg")),
                 Family("Desk", Type("160x80", "desk.dwg", Instance(10, 4, 90, native)), Type("Broken", "missing.dwg"))),
                 "table.dwg", "desk.dwg");
             var layout = new RevlinkFurnitureLayout();
 
-            Assert.True(layout.ImportFromXml(path));
+            // Read where a point groups digits: the file's numbers keep their decimal point.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { Assert.True(layout.ImportFromXml(path)); }
+            finally { CultureInfo.CurrentCulture = culture; }
 
             Assert.Equal(FileVersionState.Compatible, layout.VersionState);
             Assert.False(layout.IsOverLimit);
-            Assert.Equal(new[] { "Table", "Table 2", "Desk" }, layout.FamilyList.Select(f => f.Name));
+            Assert.Equal(new[] { "Table", "Table 2", "Table 2 2", "Desk" }, layout.FamilyList.Select(f => f.Name));
             Assert.Equal(new[] { "Broken" }, layout.UnloadedFamilyNames["Desk"]);
             Assert.Equal("Desk" + Environment.NewLine + "- Broken" + Environment.NewLine, layout.GetUnloadedFamilyNames());
             Assert.Equal("A-12", layout.CustomParameters.Single(p => p.Key == "Project Code" && p.Type == CustomParameterType.String).Value);

@@ -41,5 +41,23 @@ namespace RevLink.Tests
             Assert.True((bool)view.Element("Is3DView"));
             Assert.Equal(8.0, (double)view.Element("Elevation"));
         }
+
+        [Fact]
+        public void AFailedExportOrZipIsReportedAndAFailedZipKeepsTheExportedFiles()
+        {
+            var folder = TestFolder.Create();
+            var plan = StandInHost.StartWithProject("Office", folder).ActiveUIDocument.ActiveView;
+            // The slash makes the drawing's file name a path into a folder that isn't there.
+            plan.Name = "Level 1/Mezzanine";
+            var target = Path.Combine(folder, "plan.cmrfp");
+            Assert.False(new FloorPlanExporter().Export(target, plan));
+            Assert.False(File.Exists(target));
+
+            // 7-Zip can't write an archive over a folder.
+            var content = Directory.CreateDirectory(Path.Combine(folder, "content")).FullName;
+            File.WriteAllText(Path.Combine(content, "floorPlan.xml"), "<FloorPlan/>");
+            Assert.False(ZipUnzip.Zip(content, Directory.CreateDirectory(Path.Combine(folder, "folder.cmrfp")).FullName));
+            Assert.True(File.Exists(Path.Combine(content, "floorPlan.xml")));
+        }
     }
 }

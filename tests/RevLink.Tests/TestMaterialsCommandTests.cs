@@ -11,7 +11,7 @@ namespace RevLink.Tests
     public class TestMaterialsCommandTests
     {
         [Fact]
-        public void ExecuteAddsTheSampleMaterialOnceWithItsOwnAppearance()
+        public void ExecuteAddsTheSampleMaterialWithItsOwnAppearanceOnEveryRun()
         {
             var uiApp = StandInHost.StartWithProject("Office", TestFolder.Create());
             var doc = uiApp.ActiveUIDocument.Document;
@@ -33,8 +33,13 @@ namespace RevLink.Tests
             var sourceAsset = ((AppearanceAssetElement)doc.GetElement(source.AppearanceAssetId)).GetRenderingAsset();
             Assert.Null(sourceAsset.FindByName("generic_diffuse").GetSingleConnectedAsset());
 
-            // A second run asks for a name that the document already holds.
-            Assert.Equal(Result.Failed, new TestMaterialsCommand().Execute(new ExternalCommandData(uiApp), ref message, new ElementSet()));
+            // A second run adds another sample material beside the first.
+            Assert.Equal(Result.Succeeded, new TestMaterialsCommand().Execute(new ExternalCommandData(uiApp), ref message, new ElementSet()));
+            Assert.Equal(2, new FilteredElementCollector(doc).OfClass(typeof(Material)).Cast<Material>().Count(m => m.Name.StartsWith("AB_BROWNBRICK")));
+
+            // A first material without an appearance asset is passed over as the template.
+            source.AppearanceAssetId = ElementId.InvalidElementId;
+            Assert.Equal(Result.Succeeded, new TestMaterialsCommand().Execute(new ExternalCommandData(uiApp), ref message, new ElementSet()));
         }
     }
 }
